@@ -1,0 +1,284 @@
+/*
+ * Runs SQL Server commands against a connection string passed on each call, with blocking and
+ * awaitable forms for readers, scalar values, non-queries and data sets. Every public method calls
+ * PrepareCommand, which builds a new SqlConnection, stores it in the conn field and attaches
+ * normalised parameters. The method then opens the connection and executes the command. On failure
+ * it logs the command together with the exception and rethrows, and in finally it closes the
+ * connection unless it is already closed. Dispose acts only on the connection conn holds last,
+ * since each call replaces it.
+ */
+using System;
+using System.Runtime.ExceptionServices;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.Configuration;
+using System.Threading.Tasks;
+using System.Data;
+using Mirinex.Log;
+
+namespace Mirinex
+{
+    public class DbConnect : IDisposable
+    {
+        #region async
+        public async Task<SqlDataReader> ExecuteReaderAsync(string connName, CommandType typ, string text, SqlParameter[] pars)
+        {
+            // The first argument goes straight to SqlConnection as a connection string; no
+            // configuration lookup happens on the way.
+            SqlCommand _comm = this.PrepareCommand(connName, typ, text, pars);
+            try
+            {
+                await _comm.Connection.OpenAsync();
+                SqlDataReader _read = await _comm.ExecuteReaderAsync();
+                return _read;
+            }
+            catch (Exception e)
+            {
+                // Logging before the rethrow pairs the exception with the text form of the failing
+                // command, and throw without an operand keeps the original stack trace for the
+                // caller.
+                Log.Logger.Root.Error(DirectSql.SqlCommandToString(_comm), e);
+                throw;
+            }
+            finally
+            {
+                // This runs on success and failure alike; the state check skips closing when
+                // OpenAsync itself failed and the connection never opened.
+                if (_comm.Connection.State != ConnectionState.Closed)
+                    await _comm.Connection.CloseAsync();
+            }
+
+        }
+        #endregion
+
+        #region sync
+        public SqlDataReader ExecuteReader(string connName, CommandType typ, string text, SqlParameter[] pars)
+        {
+            SqlCommand c = this.PrepareCommand(connName, typ, text, pars);
+            try
+            {
+                c.Connection.Open();
+                SqlDataReader read = c.ExecuteReader();
+                return read;
+            }
+            catch (Exception e)
+            {
+                Log.Logger.Root.Error(DirectSql.SqlCommandToString(c), e);
+                throw;
+            }
+            finally
+            {
+                if (c.Connection.State != ConnectionState.Closed)
+                    c.Connection.Close();
+            }
+        }
+        #endregion
+
+
+        public object ExecuteScalar(string connName, CommandType typ, string text, SqlParameter[] pars)
+        {
+            SqlCommand c = this.PrepareCommand(connName, typ, text, pars);
+            // ExecuteScalar gives null when no row comes back and DBNull.Value when the first cell
+            // is SQL NULL, so callers must handle both.
+            object obj = null;
+            try
+            {
+                c.Connection.Open();
+                obj = c.ExecuteScalar();
+                return obj;
+            }
+            catch (Exception e)
+            {
+                Log.Logger.Root.Error(DirectSql.SqlCommandToString(c), e);
+                throw;
+            }
+            finally
+            {
+                if (c.Connection.State != ConnectionState.Closed)
+                    c.Connection.Close();
+            }
+        }
+
+        public async Task<object> ExecuteScalarAsync(string connName, CommandType typ, string text, SqlParameter[] pars)
+        {
+            SqlCommand _comm = this.PrepareCommand(connName, typ, text, pars);
+            object _obj = null;
+            try
+            {
+                await _comm.Connection.OpenAsync();
+                _obj = await _comm.ExecuteScalarAsync();
+                return _obj;
+            }
+            catch (Exception e)
+            {
+                Log.Logger.Root.Error(DirectSql.SqlCommandToString(_comm), e);
+                throw;
+            }
+            finally
+            {
+                if (_comm.Connection.State != ConnectionState.Closed)
+                    await _comm.Connection.CloseAsync();
+            }
+        }
+
+        /// <summary>
+        /// The rows-affected count returned by ExecuteNonQuery is dropped, so callers cannot see
+        /// how many rows changed.
+        /// </summary>
+        public void ExecuteNonQuery(string connName, CommandType typ, string text, SqlParameter[] pars)
+        {
+            SqlCommand c = this.PrepareCommand(connName, typ, text, pars);
+            try
+            {
+                c.Connection.Open();
+                c.ExecuteNonQuery();
+            }
+            catch (Exception e)
+            {
+                Log.Logger.Root.Error(DirectSql.SqlCommandToString(c), e);
+                throw;
+            }
+            finally
+            {
+                if (c.Connection.State != ConnectionState.Closed)
+                    c.Connection.Close();
+            }
+        }
+
+        public async Task ExecuteNonQueryAsync(string connName, CommandType typ, string text, SqlParameter[] pars)
+        {
+            SqlCommand _comm = this.PrepareCommand(connName, typ, text, pars);
+            try
+            {
+                await _comm.Connection.OpenAsync();
+                await _comm.ExecuteNonQueryAsync();
+            }
+            catch (Exception e)
+            {
+                Log.Logger.Root.Error(DirectSql.SqlCommandToString(_comm), e);
+                throw;
+            }
+            finally
+            {
+                if (_comm.Connection.State != ConnectionState.Closed)
+                    await _comm.Connection.CloseAsync();
+            }
+        }
+
+        public DataSet ExecuteDataset(string connName, CommandType typ, string text, SqlParameter[] pars)
+        {
+            SqlCommand c = this.PrepareCommand(connName, typ, text, pars);
+            // Fill adds one DataTable per result set, named Table, Table1 and so on, inside this
+            // set named "result".
+            DataSet ds = new DataSet("result");
+
+            try
+            {
+                c.Connection.Open();
+                // The adapter leaves a connection it did not open itself still open after Fill,
+                // which is why the finally block closes it.
+                SqlDataAdapter da = new SqlDataAdapter(c);
+                da.Fill(ds);
+            }
+            catch (Exception e)
+            {
+                Log.Logger.Root.Error(DirectSql.SqlCommandToString(c), e);
+                throw;
+            }
+            finally
+            {
+                if (c.Connection.State != ConnectionState.Closed)
+                    c.Connection.Close();
+            }
+
+            return ds;
+        }
+
+
+        public async Task<DataSet> ExecuteDatasetAsync(string connName, CommandType typ, string text, SqlParameter[] pars)
+        {
+            SqlCommand _comm = this.PrepareCommand(connName, typ, text, pars);
+            DataSet _ds = new DataSet("result");
+            try
+            {
+                await _comm.Connection.OpenAsync();
+                SqlDataAdapter _da = new SqlDataAdapter(_comm);
+                _da.Fill(_ds);
+            }
+            catch (Exception e)
+            {
+                Log.Logger.Root.Error(DirectSql.SqlCommandToString(_comm), e);
+                throw;
+            }
+            finally
+            {
+                if (_comm.Connection.State != ConnectionState.Closed)
+                    await _comm.Connection.CloseAsync();
+            }
+            // The set is returned only after finally has closed the connection, and only if Fill
+            // did not throw.
+            return _ds;
+        }
+
+        public void Dispose() //IDisposable
+        {
+            // Nothing has been prepared yet, so there is no connection to release.
+            if (conn == null) return;
+            if (conn.State != ConnectionState.Closed)
+                conn.Close();
+
+            conn.Dispose();
+        }
+        
+        /// <summary>
+        /// Only the connection from the latest PrepareCommand call is kept here; earlier ones are
+        /// no longer referenced by this object.
+        /// </summary>
+        SqlConnection conn = null;
+        private SqlCommand PrepareCommand(string connStr, CommandType typ, string text, SqlParameter[] pars)
+        {
+            string str = connStr;
+
+            
+            conn = new SqlConnection(str);
+            SqlCommand com = new SqlCommand();
+            // The timeout is in seconds, so a command may run up to two minutes before SqlClient
+            // aborts it.
+            com.CommandTimeout = 120;
+            com.CommandText = text;
+            com.CommandType = typ;
+            com.Connection = conn;
+            AttachParameters(com, pars);
+
+            return com;
+        }
+        private void AttachParameters(SqlCommand comm, SqlParameter[] pars)
+        {
+            if (comm == null) throw new ArgumentNullException("command");
+            // A null array means the command is sent with no parameters at all.
+            if (pars == null) return;
+            foreach (SqlParameter par in pars)
+            {
+                // SqlClient treats a null Value as a parameter that was never supplied, so it is
+                // swapped for DBNull.Value to send SQL NULL. This test also runs before the type
+                // checks, so those see DBNull.Value and leave it alone.
+                if (par.Value == null)
+                    par.Value = DBNull.Value;
+
+                // Dates and times are sent as text, with four-digit years and, for DateTime,
+                // milliseconds; the server then converts that text to the parameter's declared
+                // type. The caller's parameter objects are changed in place.
+                if (par.Value is DateOnly)
+                    par.Value = ((DateOnly)par.Value).ToString("yyyy-MM-dd");
+                if (par.Value is DateTime)
+                    par.Value = ((DateTime)par.Value).ToString("yyyy-MM-dd HH:mm:ss.fff");
+
+                // A SqlParameter can belong to only one collection, so passing the same parameter
+                // objects to a second call raises an exception.
+                comm.Parameters.Add(par);
+            }
+        }
+
+        public delegate object ReadItemHandler(SqlDataReader read);
+
+    }
+}
