@@ -4,8 +4,9 @@
  * PrepareCommand, which builds a new SqlConnection, stores it in the conn field and attaches
  * normalised parameters. The method then opens the connection and executes the command. On failure
  * it logs the command together with the exception and rethrows, and in finally it closes the
- * connection unless it is already closed. Dispose acts only on the connection conn holds last,
- * since each call replaces it.
+ * connection unless it is already closed. The reader methods close it only on failure: on success
+ * it stays open for the reader and closes with it. Dispose acts only on the connection conn holds
+ * last, since each call replaces it.
  */
 using System;
 using System.Runtime.ExceptionServices;
@@ -28,7 +29,8 @@ namespace Mirinex
             try
             {
                 await _comm.Connection.OpenAsync();
-                SqlDataReader _read = await _comm.ExecuteReaderAsync();
+                // The connection stays open for the reader and closes when the caller closes it.
+                SqlDataReader _read = await _comm.ExecuteReaderAsync(CommandBehavior.CloseConnection);
                 return _read;
             }
             catch (Exception e)
@@ -37,14 +39,11 @@ namespace Mirinex
                 // command, and throw without an operand keeps the original stack trace for the
                 // caller.
                 Log.Logger.Root.Error(DirectSql.SqlCommandToString(_comm), e);
-                throw;
-            }
-            finally
-            {
-                // This runs on success and failure alike; the state check skips closing when
+                // Only a failure closes the connection here; the state check skips closing when
                 // OpenAsync itself failed and the connection never opened.
                 if (_comm.Connection.State != ConnectionState.Closed)
                     await _comm.Connection.CloseAsync();
+                throw;
             }
 
         }
@@ -57,18 +56,15 @@ namespace Mirinex
             try
             {
                 c.Connection.Open();
-                SqlDataReader read = c.ExecuteReader();
+                SqlDataReader read = c.ExecuteReader(CommandBehavior.CloseConnection);
                 return read;
             }
             catch (Exception e)
             {
                 Log.Logger.Root.Error(DirectSql.SqlCommandToString(c), e);
-                throw;
-            }
-            finally
-            {
                 if (c.Connection.State != ConnectionState.Closed)
                     c.Connection.Close();
+                throw;
             }
         }
         #endregion

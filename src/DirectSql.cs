@@ -448,7 +448,7 @@ namespace Mirinex
                 // The trailing word boundary stops @Id from also matching inside @IdList, and
                 // matching ignores case. Each parameter's text is escaped before use as a pattern.
                 // For example, "WHERE Id=@Id" with Id=5 on an Int parameter becomes "WHERE Id=5".
-                rawsql = Regex.Replace(rawsql, Regex.Escape("@" + a.ParameterName) + "\\b", ParameterValueForSQL(a), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                rawsql = Regex.Replace(rawsql, Regex.Escape("@" + a.ParameterName.TrimStart('@')) + "\\b", ParameterValueForSQL(a), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             }
             return rawsql;
         }
