@@ -59,12 +59,17 @@ namespace SqlServerStandIn
             string name = nameLength == 0xFFFF ? (r.UShort() == 10 ? "sp_executesql" : "") : r.Unicode(nameLength);
             r.UShort();
             var values = new List<(string Name, object Value)>();
+            string? missing = null;
             while (!r.AtEnd)
             {
                 string parameterName = r.Unicode(r.Byte());
-                r.Byte();
+                // Status bit 0x02 asks for the parameter's default: a null Value, never supplied.
+                if ((r.Byte() & 0x02) != 0)
+                    missing ??= parameterName;
                 values.Add((parameterName, r.Value()));
             }
+            if (missing != null)
+                return Failure(new TdsWriter(), 8178, "The parameterized query expects the parameter '" + missing + "', which was not supplied.");
 
             string? sql;
             if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
