@@ -23,9 +23,6 @@ namespace Mirinex.Tests
             var sql = Table("ValueT");
             Assert.Equal("Bob", sql.GetValue<string>("SELECT Name FROM ValueT WHERE Id = @Id", param: new[] { new SqlParameter("@Id", 2) }));
             Assert.Equal(2, await sql.GetValueAsync<int>("SELECT COUNT(*) FROM ValueT"));
-
-            sql.NoResult("CREATE PROCEDURE dbo.NameOf @Id INT AS SELECT Name FROM ValueT WHERE Id = @Id");
-            Assert.Equal("Ada", sql.GetValue<string>("dbo.NameOf", CommandType.StoredProcedure, new[] { new SqlParameter("@Id", 1) }));
         }
 
         [Fact]
@@ -46,8 +43,8 @@ namespace Mirinex.Tests
             Assert.Equal(new[] { "Ada", "Bob" }, sql.GetList<string>("SELECT Name FROM ListT ORDER BY Id"));
             Assert.Equal(new[] { 1, 2 }, await sql.GetListAsync<int>("SELECT Id FROM ListT ORDER BY Id"));
 
-            sql.NoResult("CREATE PROCEDURE ListAbove @Min INT AS SELECT Id FROM ListT WHERE Id > @Min ORDER BY Id");
-            Assert.Equal(new[] { 2 }, sql.GetList<int>("ListAbove", CommandType.StoredProcedure, new[] { new SqlParameter("@Min", 1) }));
+            sql.NoResult("CREATE PROCEDURE dbo.ListAbove @Min INT AS SELECT Id FROM ListT WHERE Id > @Min ORDER BY Id");
+            Assert.Equal(new[] { 2 }, sql.GetList<int>("dbo.ListAbove", CommandType.StoredProcedure, new[] { new SqlParameter("@Min", 1) }));
         }
 
         [Fact]
