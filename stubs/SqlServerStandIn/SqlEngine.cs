@@ -36,8 +36,12 @@ namespace SqlServerStandIn
             connection.Dispose();
         }
 
-        public byte[] RunBatch(string sql)
+        /// <summary>
+        /// A batch is the UTF-16 text of the SQL from the given position on.
+        /// </summary>
+        public byte[] RunBatch(byte[] payload, int position)
         {
+            string sql = Encoding.Unicode.GetString(payload, position, payload.Length - position);
             Match m = CreateProcedure.Match(sql);
             if (!m.Success)
                 return Run(sql, new List<SqliteParameter>());

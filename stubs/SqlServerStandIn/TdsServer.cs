@@ -8,7 +8,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading.Tasks;
 
 namespace SqlServerStandIn
@@ -69,7 +68,7 @@ namespace SqlServerStandIn
                         {
                             0x12 => PreloginReply(),
                             0x10 => LoginReply(),
-                            0x01 => engine.RunBatch(Encoding.Unicode.GetString(payload, SkipAllHeaders(payload), payload.Length - SkipAllHeaders(payload))),
+                            0x01 => engine.RunBatch(payload, SkipAllHeaders(payload)),
                             0x03 => engine.RunRpc(payload, SkipAllHeaders(payload)),
                             _ => null
                         };
@@ -156,28 +155,27 @@ namespace SqlServerStandIn
         /// </summary>
         static byte[] LoginReply()
         {
+            var collation = new TdsWriter();
+            collation.Byte(7);
+            collation.Byte((byte)TdsWriter.Collation.Length);
+            collation.Bytes(TdsWriter.Collation);
+            collation.Byte(0);
+
+            var packetSize = new TdsWriter();
+            packetSize.Byte(4);
+            packetSize.BVarChar(PacketSize.ToString());
+            packetSize.BVarChar("4096");
+
+            var loginAck = new TdsWriter();
+            loginAck.Byte(1);
+            loginAck.Bytes(new byte[] { 0x74, 0x00, 0x00, 0x04 });
+            loginAck.BVarChar("SQL Server stand-in");
+            loginAck.Bytes(new byte[] { 16, 0, 0, 0 });
+
             var w = new TdsWriter();
-            w.Byte(0xE3);
-            w.UShort(1 + 1 + TdsWriter.Collation.Length + 1);
-            w.Byte(7);
-            w.Byte((byte)TdsWriter.Collation.Length);
-            w.Bytes(TdsWriter.Collation);
-            w.Byte(0);
-
-            w.Byte(0xE3);
-            w.UShort(1 + 1 + 8 + 1 + 8);
-            w.Byte(4);
-            w.BVarChar(PacketSize.ToString());
-            w.BVarChar("4096");
-
-            string name = "SQL Server stand-in";
-            w.Byte(0xAD);
-            w.UShort(1 + 4 + 1 + name.Length * 2 + 4);
-            w.Byte(1);
-            w.Bytes(new byte[] { 0x74, 0x00, 0x00, 0x04 });
-            w.BVarChar(name);
-            w.Bytes(new byte[] { 16, 0, 0, 0 });
-
+            w.Token(0xE3, collation);
+            w.Token(0xE3, packetSize);
+            w.Token(0xAD, loginAck);
             w.Done(0, 0, 0);
             return w.ToArray();
         }

@@ -55,7 +55,13 @@ namespace SqlServerStandIn
             body.BVarChar("stand-in");
             body.BVarChar("");
             body.Int(1);
-            Byte(0xAA);
+            Token(0xAA, body);
+        }
+
+        /// <summary>A token whose body is preceded by its length in bytes as USHORT.</summary>
+        public void Token(byte token, TdsWriter body)
+        {
+            Byte(token);
             UShort((int)body.buffer.Length);
             body.buffer.WriteTo(buffer);
         }
