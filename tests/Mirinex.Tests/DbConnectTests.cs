@@ -97,17 +97,12 @@ namespace Mirinex.Tests
         public async Task FailingCommand_IsLoggedAndRethrown_ConnectionClosed()
         {
             var db = new DbConnect();
-            var log = new CapturedLog();
-            try
+            using (var log = new CapturedLog())
             {
                 var e = await Assert.ThrowsAsync<SqlException>(() => db.ExecuteReaderAsync(StandIn.Cs, CommandType.Text, "SELECT * FROM Nowhere", None));
                 Assert.Equal(ConnectionState.Closed, Connection(db).State);
                 Assert.Same(e, Assert.Single(log.Events).Exception);
                 Assert.Contains("command:SELECT * FROM Nowhere", log.Events[0].RenderMessage());
-            }
-            finally
-            {
-                DirectSql._logger = null;
             }
             Assert.Throws<SqlException>(() => db.ExecuteDataset(StandIn.Cs, CommandType.Text, "SELECT * FROM Nowhere", None));
         }

@@ -60,15 +60,10 @@ namespace Mirinex.Tests
         public void GetList_FewerColumnsThanTypes_IsLoggedAndRethrown()
         {
             var sql = Table("ShortT");
-            var log = new CapturedLog();
-            try
+            using (var log = new CapturedLog())
             {
                 Assert.ThrowsAny<Exception>(() => sql.GetList<int, string, int>("SELECT Id, Name FROM ShortT"));
                 Assert.Equal("SQL error: SELECT Id, Name FROM ShortT Params:", Assert.Single(log.Events).RenderMessage());
-            }
-            finally
-            {
-                DirectSql._logger = null;
             }
         }
 
@@ -118,8 +113,7 @@ namespace Mirinex.Tests
         public async Task FailingCommand_IsLoggedByBothLayersAndRethrown()
         {
             var sql = new DirectSql(StandIn.Cs);
-            var log = new CapturedLog();
-            try
+            using (var log = new CapturedLog())
             {
                 var e = Assert.Throws<SqlException>(() => sql.GetList<int>("SELECT Id FROM Missing WHERE Id = @Id", param: new[] { new SqlParameter("@Id", 5), new SqlParameter("@Name", "Bob") }));
                 Assert.Equal("Invalid object name 'Missing'.", e.Message);
@@ -127,10 +121,6 @@ namespace Mirinex.Tests
                 Assert.Contains("command:SELECT Id FROM Missing WHERE Id = @Id", log.Events[0].RenderMessage());
                 Assert.Equal("SQL error: SELECT Id FROM Missing WHERE Id = @Id Params:@Id=5;@Name=Bob", log.Events[1].RenderMessage());
                 Assert.All(log.Events, ev => Assert.Same(e, ev.Exception));
-            }
-            finally
-            {
-                DirectSql._logger = null;
             }
             await Assert.ThrowsAsync<SqlException>(() => sql.NoResultAsync("DELETE FROM Missing"));
         }

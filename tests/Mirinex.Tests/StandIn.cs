@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Serilog;
 using Serilog.Core;
@@ -21,9 +22,9 @@ namespace Mirinex.Tests
     }
 
     /// <summary>
-    /// Collects what is logged through DirectSql._logger while it is installed.
+    /// Collects what is logged through DirectSql._logger until it is disposed.
     /// </summary>
-    sealed class CapturedLog : ILogEventSink
+    sealed class CapturedLog : ILogEventSink, IDisposable
     {
         public readonly List<LogEvent> Events = new List<LogEvent>();
 
@@ -33,5 +34,7 @@ namespace Mirinex.Tests
         }
 
         public void Emit(LogEvent logEvent) => Events.Add(logEvent);
+
+        public void Dispose() => DirectSql._logger = null;
     }
 }
