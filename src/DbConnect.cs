@@ -14,6 +14,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using System.Threading.Tasks;
 using System.Data;
+using System.Globalization;
 using Mirinex.Log;
 
 namespace Mirinex
@@ -262,11 +263,13 @@ namespace Mirinex
 
                 // Dates and times are sent as text, with four-digit years and, for DateTime,
                 // milliseconds; the server then converts that text to the parameter's declared
-                // type. The caller's parameter objects are changed in place.
+                // type. The text is ISO 8601 in the invariant culture, so neither the process
+                // culture nor the session's date format changes the date that is read. The
+                // caller's parameter objects are changed in place.
                 if (par.Value is DateOnly)
-                    par.Value = ((DateOnly)par.Value).ToString("yyyy-MM-dd");
+                    par.Value = ((DateOnly)par.Value).ToString("yyyy-MM-dd'T00:00:00'", CultureInfo.InvariantCulture);
                 if (par.Value is DateTime)
-                    par.Value = ((DateTime)par.Value).ToString("yyyy-MM-dd HH:mm:ss.fff");
+                    par.Value = ((DateTime)par.Value).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture);
 
                 // A SqlParameter can belong to only one collection, so passing the same parameter
                 // objects to a second call raises an exception.

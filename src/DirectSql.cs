@@ -12,6 +12,7 @@ using Serilog;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
@@ -66,7 +67,7 @@ namespace Mirinex
         /// Emits one row per item and one cell per public property found by reflection, so a
         /// Tuple&lt;int,string&gt; item yields two cells from Item1 and Item2. An empty sequence
         /// gives just the opening and closing table tags. Values are written with their ToString
-        /// form as they stand.
+        /// form, HTML-encoded.
         /// </summary>
         public static string ListResultToHtmlTable<T>(IEnumerable<T> data)
         {
@@ -79,7 +80,7 @@ namespace Mirinex
                 // than T.
                 foreach (var pi in item!.GetType().GetProperties())
                 {
-                    sb.AppendLine($"<td>{pi.GetValue(item)}</td>");
+                    sb.AppendLine($"<td>{System.Net.WebUtility.HtmlEncode(pi.GetValue(item)?.ToString())}</td>");
                 }
                 sb.AppendLine("</tr>");
             }
@@ -448,8 +449,11 @@ namespace Mirinex
                 // The trailing word boundary stops @Id from also matching inside @IdList, and
                 // matching ignores case. Each parameter's text is escaped before use as a pattern.
                 // For example, "WHERE Id=@Id" with Id=5 on an Int parameter becomes "WHERE Id=5".
-                rawsql = Regex.Replace(rawsql, Regex.Escape("@" + a.ParameterName.TrimStart('@')) + "\\b", ParameterValueForSQL(a), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                // A $ in the value is doubled so that it stays a $ and not a substitution.
+                rawsql = Regex.Replace(rawsql, Regex.Escape("@" + a.ParameterName.TrimStart('@')) + "\\b", ParameterValueForSQL(a).Replace("$", "$$"), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             }
+            // Releases the caller's parameters, so a command can run them afterwards.
+            c.Parameters.Clear();
             return rawsql;
         }
 
@@ -503,8 +507,10 @@ namespace Mirinex
                     case SqlDbType.DateTime:
                     case SqlDbType.DateTime2:
                         // The value must be a boxed DateTime here, or the cast throws. It is
-                        // formatted with the pattern shown and then quoted.
-                        tmp = "'" + ((DateTime)sp.Value).ToString("yyy-MM-dd HH:mm:ss")!.Replace("'", "''") + "'";
+                        // formatted with the pattern shown, in the invariant culture and with the
+                        // ISO 8601 T that the server reads the same under any date format, and
+                        // then quoted.
+                        tmp = "'" + ((DateTime)sp.Value).ToString("yyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)!.Replace("'", "''") + "'";
                         break;
                     case SqlDbType.Bit:
                         // Bit values are written as 1 for true and 0 for false. The cast requires
@@ -512,7 +518,10 @@ namespace Mirinex
                         tmp = (bool)sp.Value == true ? "1" : "0";
                         break;
                     default:
-                        tmp = sp.Value.ToString()!.Replace("N'", "''");
+                        // Text or a Guid, as a variant or unique identifier holds, is quoted like
+                        // the text types; anything else, such as a number, is written bare in the
+                        // invariant culture.
+                        tmp = sp.Value is string || sp.Value is Guid ? "N'" + sp.Value.ToString()!.Replace("'", "''") + "'" : Convert.ToString(sp.Value, CultureInfo.InvariantCulture)!;
                         break;
                 }
 

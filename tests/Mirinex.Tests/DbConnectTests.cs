@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
@@ -84,9 +85,20 @@ namespace Mirinex.Tests
             var db = new DbConnect();
             db.ExecuteNonQuery(StandIn.Cs, CommandType.Text, "CREATE TABLE DateT (At DATETIME, OnDay DATE, Note NVARCHAR(10))", None);
             var at = new SqlParameter("@At", new DateTime(2026, 3, 4, 5, 6, 7, 890));
-            db.ExecuteNonQuery(StandIn.Cs, CommandType.Text, "INSERT INTO DateT VALUES (@At, @OnDay, @Note)",
-                new[] { at, new SqlParameter("@OnDay", new DateOnly(2026, 12, 18)), new SqlParameter("@Note", null) });
-            Assert.Equal("2026-03-04 05:06:07.890", at.Value);
+            var onDay = new SqlParameter("@OnDay", new DateOnly(2026, 12, 18));
+            var culture = CultureInfo.CurrentCulture;
+            // The Thai culture counts years in the Buddhist calendar; the text sent must not.
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                db.ExecuteNonQuery(StandIn.Cs, CommandType.Text, "INSERT INTO DateT VALUES (@At, @OnDay, @Note)", new[] { at, onDay, new SqlParameter("@Note", null) });
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            // ISO 8601 with the T, which the server reads the same under any date format.
+            Assert.Equal(new object[] { "2026-03-04T05:06:07.890", "2026-12-18T00:00:00" }, new[] { at.Value, onDay.Value });
             DataRow row = db.ExecuteDataset(StandIn.Cs, CommandType.Text, "SELECT At, OnDay, Note FROM DateT", None).Tables[0].Rows[0];
             Assert.Equal(new DateTime(2026, 3, 4, 5, 6, 7, 890), row["At"]);
             Assert.Equal(new DateTime(2026, 12, 18), row["OnDay"]);
