@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Globalization;
 using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
@@ -86,16 +85,10 @@ namespace Mirinex.Tests
             db.ExecuteNonQuery(StandIn.Cs, CommandType.Text, "CREATE TABLE DateT (At DATETIME, OnDay DATE, Note NVARCHAR(10))", None);
             var at = new SqlParameter("@At", new DateTime(2026, 3, 4, 5, 6, 7, 890));
             var onDay = new SqlParameter("@OnDay", new DateOnly(2026, 12, 18));
-            var culture = CultureInfo.CurrentCulture;
             // The Thai culture counts years in the Buddhist calendar; the text sent must not.
-            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
-            try
+            using (new InCulture("th-TH"))
             {
                 db.ExecuteNonQuery(StandIn.Cs, CommandType.Text, "INSERT INTO DateT VALUES (@At, @OnDay, @Note)", new[] { at, onDay, new SqlParameter("@Note", null) });
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = culture;
             }
             // ISO 8601 with the T, which the server reads the same under any date format.
             Assert.Equal(new object[] { "2026-03-04T05:06:07.890", "2026-12-18T00:00:00" }, new[] { at.Value, onDay.Value });

@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
@@ -84,20 +83,14 @@ namespace Mirinex.Tests
         public void GetRawSql_WritesValuesInline()
         {
             var sql = new DirectSql(StandIn.Cs);
-            var culture = CultureInfo.CurrentCulture;
             // Finnish writes times with dots and decimals with a comma; the SQL must not.
-            CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
-            try
+            using (new InCulture("fi-FI"))
             {
                 string raw = sql.GetRawSql("SELECT * FROM T WHERE Name=@Name AND Id=@Id AND Ids=@IdList AND On=@On AND At=@At AND Gone=@Gone AND Price=@Price AND Key=@Key AND Tag=@Tag",
                     new SqlParameter("@Name", "O'Brien"), new SqlParameter("@Id", 5), new SqlParameter("@IdList", "1,2"),
                     new SqlParameter("@On", true), new SqlParameter("@At", new DateTime(2026, 3, 4, 5, 6, 7)), new SqlParameter("@Gone", null),
                     new SqlParameter("@Price", 2.5m), new SqlParameter("@Key", new Guid("0f8fad5b-d9cb-469f-a165-70867728950e")), new SqlParameter("@Tag", SqlDbType.Variant) { Value = "it's $0" });
                 Assert.Equal("SELECT * FROM T WHERE Name=N'O''Brien' AND Id=5 AND Ids=N'1,2' AND On=1 AND At='2026-03-04T05:06:07' AND Gone=null AND Price=2.5 AND Key=N'0f8fad5b-d9cb-469f-a165-70867728950e' AND Tag=N'it''s $0'", raw);
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = culture;
             }
             var pars = new[] { new SqlParameter("Off", false), new SqlParameter("x", 7) };
             Assert.Equal("SELECT 0 WHERE x=7", sql.GetRawSqlQuery(CommandType.Text, "SELECT @Off WHERE x=@x", pars));

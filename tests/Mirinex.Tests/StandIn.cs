@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
@@ -36,5 +37,20 @@ namespace Mirinex.Tests
         public void Emit(LogEvent logEvent) => Events.Add(logEvent);
 
         public void Dispose() => DirectSql._logger = null;
+    }
+
+    /// <summary>
+    /// Runs the current thread under another culture until it is disposed.
+    /// </summary>
+    sealed class InCulture : IDisposable
+    {
+        readonly CultureInfo previous = CultureInfo.CurrentCulture;
+
+        public InCulture(string name)
+        {
+            CultureInfo.CurrentCulture = new CultureInfo(name);
+        }
+
+        public void Dispose() => CultureInfo.CurrentCulture = previous;
     }
 }
