@@ -31,8 +31,7 @@ namespace Mirinex
             {
                 await _comm.Connection.OpenAsync();
                 // The connection stays open for the reader and closes when the caller closes it.
-                SqlDataReader _read = await _comm.ExecuteReaderAsync(CommandBehavior.CloseConnection);
-                return _read;
+                return await _comm.ExecuteReaderAsync(CommandBehavior.CloseConnection);
             }
             catch (Exception e)
             {
@@ -57,8 +56,7 @@ namespace Mirinex
             try
             {
                 c.Connection.Open();
-                SqlDataReader read = c.ExecuteReader(CommandBehavior.CloseConnection);
-                return read;
+                return c.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch (Exception e)
             {
@@ -74,14 +72,12 @@ namespace Mirinex
         public object ExecuteScalar(string connName, CommandType typ, string text, SqlParameter[] pars)
         {
             SqlCommand c = this.PrepareCommand(connName, typ, text, pars);
-            // ExecuteScalar gives null when no row comes back and DBNull.Value when the first cell
-            // is SQL NULL, so callers must handle both.
-            object obj = null;
             try
             {
                 c.Connection.Open();
-                obj = c.ExecuteScalar();
-                return obj;
+                // ExecuteScalar gives null when no row comes back and DBNull.Value when the first
+                // cell is SQL NULL, so callers must handle both.
+                return c.ExecuteScalar();
             }
             catch (Exception e)
             {
@@ -98,12 +94,10 @@ namespace Mirinex
         public async Task<object> ExecuteScalarAsync(string connName, CommandType typ, string text, SqlParameter[] pars)
         {
             SqlCommand _comm = this.PrepareCommand(connName, typ, text, pars);
-            object _obj = null;
             try
             {
                 await _comm.Connection.OpenAsync();
-                _obj = await _comm.ExecuteScalarAsync();
-                return _obj;
+                return await _comm.ExecuteScalarAsync();
             }
             catch (Exception e)
             {
@@ -233,10 +227,7 @@ namespace Mirinex
         SqlConnection conn = null;
         private SqlCommand PrepareCommand(string connStr, CommandType typ, string text, SqlParameter[] pars)
         {
-            string str = connStr;
-
-            
-            conn = new SqlConnection(str);
+            conn = new SqlConnection(connStr);
             SqlCommand com = new SqlCommand();
             // The timeout is in seconds, so a command may run up to two minutes before SqlClient
             // aborts it.
