@@ -181,15 +181,13 @@ namespace Mirinex
         /// </summary>
         IEnumerable<T> GetList<T>(Func<DataRow, T> fillFnc, string sql, CommandType type, SqlParameter[]? param, string? cnnString)
         {
-            List<T> res;
-            DataSet ds;
             using (var p = new DbConnect())
             {
-                res = new List<T>();
+                var res = new List<T>();
                 try
                 {
                     // A per-call cnnString takes priority over DefaultCnnStr.
-                    ds = p.ExecuteDataset(cnnString ?? DefaultCnnStr, type, sql, param);
+                    var ds = p.ExecuteDataset(cnnString ?? DefaultCnnStr, type, sql, param);
 
                     // If the command returns no result set at all, indexing Tables[0] throws, and
                     // that exception passes through the logging catch below.
@@ -431,9 +429,7 @@ namespace Mirinex
         /// </summary>
         public string GetRawSqlQuery(CommandType typ, string text, SqlParameter[]? pars, string? connString = null)
         {
-            string rawsql = "";
-            string cs = connString ?? DefaultCnnStr;
-            SqlConnection con = new SqlConnection(cs);
+            SqlConnection con = new SqlConnection(connString ?? DefaultCnnStr);
             SqlCommand c = new SqlCommand();
             c.CommandTimeout = 120;
 
@@ -443,7 +439,7 @@ namespace Mirinex
             // Attaching first means null values have already been turned into DBNull, which
             // ParameterValueForSQL then renders as null.
             AttachParameters(c, pars);
-            rawsql = c.CommandText;
+            string rawsql = c.CommandText;
             foreach (SqlParameter a in c.Parameters)
             {
                 // The trailing word boundary stops @Id from also matching inside @IdList, and
