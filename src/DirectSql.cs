@@ -369,7 +369,7 @@ namespace Mirinex
         /// Runs a command for its side effects only; any row counts or results are discarded.
         /// Failures are logged with the SQL and parameters and then rethrown.
         /// </summary>
-        public void NoResult(string sql, System.Data.CommandType type, SqlParameter[]? param = null, string? cnnString = null)
+        public void NoResult(string sql, CommandType type, SqlParameter[]? param = null, string? cnnString = null)
         {
             using (var p = new DbConnect())
             {
@@ -395,7 +395,7 @@ namespace Mirinex
         /// Async twin of NoResult. Awaiting inside the using block keeps the DbConnect instance
         /// alive until the command has finished.
         /// </summary>
-        public async Task NoResultAsync(string sql, System.Data.CommandType type, SqlParameter[]? param = null, string? cnnString = null)
+        public async Task NoResultAsync(string sql, CommandType type, SqlParameter[]? param = null, string? cnnString = null)
         {
             using (var p = new DbConnect())
             {
@@ -461,7 +461,7 @@ namespace Mirinex
         void AttachParameters(SqlCommand comm, SqlParameter[]? pars)
         {
             if (comm == null)
-                throw new System.ArgumentNullException("command");
+                throw new ArgumentNullException("command");
             if (pars == null)
                 return;
             foreach (SqlParameter sp in pars)
@@ -469,7 +469,7 @@ namespace Mirinex
                 // Changes the caller's parameter in place, replacing a null Value with
                 // DBNull.Value.
                 if (sp.Value == null)
-                    sp.Value = System.DBNull.Value;
+                    sp.Value = DBNull.Value;
                 comm.Parameters.Add(sp);
             }
         }
@@ -506,12 +506,12 @@ namespace Mirinex
                         // formatted with the pattern shown, in the invariant culture and with the
                         // ISO 8601 T that the server reads the same under any date format, and
                         // then quoted.
-                        tmp = "'" + ((DateTime)sp.Value).ToString("yyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)!.Replace("'", "''") + "'";
+                        tmp = "'" + ((DateTime)sp.Value).ToString("yyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture).Replace("'", "''") + "'";
                         break;
                     case SqlDbType.Bit:
                         // Bit values are written as 1 for true and 0 for false. The cast requires
                         // a boxed bool.
-                        tmp = (bool)sp.Value == true ? "1" : "0";
+                        tmp = (bool)sp.Value ? "1" : "0";
                         break;
                     default:
                         // Text or a Guid, as a variant or unique identifier holds, is quoted like
@@ -553,7 +553,7 @@ namespace Mirinex
         /// Builds a multi-line text dump of any IDbCommand, listing the connection string, the
         /// command text, the command type and each parameter. A null command gives an empty string.
         /// </summary>
-        public static string SqlCommandToString(System.Data.IDbCommand comm)
+        public static string SqlCommandToString(IDbCommand comm)
         {
             if (comm == null)
                 return string.Empty;
@@ -562,16 +562,16 @@ namespace Mirinex
                 sb.AppendLine("connString:"+comm.Connection.ConnectionString);
             if (comm.CommandText != null)
                 sb.AppendLine("command:" + comm.CommandText);
-            sb.AppendLine("command type:" + comm.CommandType.ToString());
+            sb.AppendLine("command type:" + comm.CommandType);
             if (comm.Parameters != null)
                 if (comm.Parameters.Count > 0)
                 {
                     sb.AppendLine("Parameters:");
-                    foreach (System.Data.IDbDataParameter par in comm.Parameters)
+                    foreach (IDbDataParameter par in comm.Parameters)
                     {
                         // Each parameter is written as an indented line in the form
                         // name<DbType>:value.
-                        sb.AppendFormat("   {0}<{1}>:{2}\n",par.ParameterName, par.DbType.ToString(), par.Value);
+                        sb.AppendFormat("   {0}<{1}>:{2}\n",par.ParameterName, par.DbType, par.Value);
                     }
 
                 }
